@@ -41,9 +41,9 @@ internal sealed class PayloadDownloader(HttpClient http, ReleaseClient client, s
         using var response = await http.GetAsync(client.Resolve(file.Url), HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         response.EnsureSuccessStatusCode();
         var compressed = path + ".download";
-        await using (var output = new FileStream(compressed, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true))
+        using (var output = new FileStream(compressed, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true))
         {
-            await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
             var buffer = new byte[BufferSize];
             while (await input.ReadAsync(buffer, timeout.Token) is var read && read > 0)
             {
@@ -64,9 +64,9 @@ internal sealed class PayloadDownloader(HttpClient http, ReleaseClient client, s
 
     private static async Task ExtractAsync(string source, string destination, PatchFileEntry file, CancellationToken token)
     {
-        await using var input = File.OpenRead(source);
-        await using Stream content = file.Compression == "gzip" ? new GZipStream(input, CompressionMode.Decompress) : input;
-        await using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true);
+        using var input = File.OpenRead(source);
+        using Stream content = file.Compression == "gzip" ? new GZipStream(input, CompressionMode.Decompress) : input;
+        using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buffer = new byte[BufferSize];
         while (await content.ReadAsync(buffer, token) is var read && read > 0)
@@ -85,7 +85,7 @@ internal sealed class PayloadDownloader(HttpClient http, ReleaseClient client, s
     {
         // The length check runs first, so a file of the wrong size is never hashed.
         if (!File.Exists(path) || new FileInfo(path).Length != file.Size) return false;
-        await using var input = File.OpenRead(path);
+        using var input = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(input, token);
         return Convert.ToHexString(hash).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase);
     }

@@ -136,7 +136,7 @@ internal sealed class ReleaseClient(HttpClient http, Uri baseAddress)
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
-        await using var input = await response.Content.ReadAsStreamAsync(token);
+        using var input = await response.Content.ReadAsStreamAsync(token);
         using var output = new MemoryStream();
         var buffer = new byte[8192];
         while (await input.ReadAsync(buffer, token) is var read && read != 0)
