@@ -52,7 +52,7 @@ internal static class Program
         // ReleaseMutex must run on the thread that acquired the mutex, and here it runs before the
         // relaunch.
         mutex.ReleaseMutex();
-        var info = new ProcessStartInfo(Path.Combine(args[0], "PRIRONOR Mu Launcher.exe"))
+        var info = new ProcessStartInfo(Path.Combine(args[0], "MT Mu Launcher.exe"))
         {
             WorkingDirectory = args[0],
             UseShellExecute = false,
