@@ -19,9 +19,9 @@ internal sealed class PayloadDownloader(HttpClient http, ReleaseClient client, s
     public async Task<string> FetchAsync(PatchFileEntry file, Action<int> report, CancellationToken token)
     {
         Directory.CreateDirectory(cache);
-        // The name comes from the expected hash, so files with the same content and compression
-        // share one cache entry.
-        var path = Path.Combine(cache, file.Sha256 + (file.Compression == "gzip" ? ".gz" : ".bin"));
+        // The name is the lowercased expected hash, as Apply reads it, so files with the same
+        // content share one cache entry.
+        var path = Path.Combine(cache, file.Sha256.ToLowerInvariant());
         if (await MatchesAsync(path, file, token)) return path;
         for (var attempt = 1; attempt <= MaximumAttempts; attempt++)
         {
