@@ -1,8 +1,8 @@
 /*
- * net48 does not generate ApplicationConfiguration, so this does its work: visual styles on and
- * GDI+ text rendering off.
+ * net48 does not generate ApplicationConfiguration, so this does its work for the launcher and the
+ * updater: visual styles on and GDI+ text rendering off.
  */
-namespace LansaVex.Updater;
+namespace LansaVex.Launcher;
 
 internal static class ApplicationConfiguration
 {
