@@ -30,7 +30,9 @@ internal static class Program
             // has already exited is accepted; a timeout or any other error is shown and ends the
             // program.
             using var parent = Process.GetProcessById(parentPid);
-            if (!parent.WaitForExit(30_000)) throw new IOException("El launcher sigue abierto.");
+            // HasExited is polled because Mono's WaitForExit returns at once for a process it did
+            // not start.
+            if (!SpinWait.SpinUntil(() => parent.HasExited, 30_000)) throw new IOException("El launcher sigue abierto.");
         }
         catch (ArgumentException) { }
         catch (Exception e)
