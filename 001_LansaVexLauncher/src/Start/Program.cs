@@ -20,7 +20,7 @@ internal static class Program
             MessageBox.Show("PRIRONOR Mu ya está abierto o se está actualizando.", "PRIRONOR Mu");
             return;
         }
-        using var form = new LauncherForm(AppDomain.CurrentDomain.BaseDirectory, !args.Contains("--defer-update"));
+        using var form = new LauncherForm(Path.GetDirectoryName(Application.ExecutablePath)!, !args.Contains("--defer-update"));
         Application.Run(form);
         mutex.ReleaseMutex();
     }
