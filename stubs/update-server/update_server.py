@@ -81,7 +81,7 @@ def serve(site):
     context.load_cert_chain(cert, key)
     server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), lambda *a: Handler(*a, directory=site))
     server.socket = context.wrap_socket(server.socket, server_side=True)
-    print(f"serving {site} at https://{HOST}{PREFIX}")
+    print(f"serving {site} at https://{HOST}{PREFIX}", flush=True)
     server.serve_forever()
 
 
