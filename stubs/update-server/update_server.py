@@ -26,6 +26,7 @@ def write_json(path, value):
 
 def publish(site, folder, release, minimum_major):
     files = []
+    os.makedirs(os.path.join(site, "payloads"), exist_ok=True)
     for directory, _, names in os.walk(folder):
         for name in sorted(names):
             full = os.path.join(directory, name)
@@ -34,7 +35,6 @@ def publish(site, folder, release, minimum_major):
             sha256 = hashlib.sha256(content).hexdigest()
             packed = gzip.compress(content, mtime=0)
             payload, compression = (packed, "gzip") if len(packed) < len(content) else (content, "none")
-            os.makedirs(os.path.join(site, "payloads"), exist_ok=True)
             with open(os.path.join(site, "payloads", sha256), "wb") as output:
                 output.write(payload)
             files.append({"path": os.path.relpath(full, folder).replace(os.sep, "/"), "sha256": sha256, "size": len(content),
