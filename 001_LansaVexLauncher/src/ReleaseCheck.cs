@@ -12,9 +12,9 @@ internal sealed class ReleaseCheck(InstallationStore store, ReleaseClient client
         var remote = await client.CheckAsync(token);
         var installed = ReleaseVersion.Parse(state.Release);
         var available = ReleaseVersion.Parse(remote.Release);
-        // Example: installed 2.0.0 with stored minimum 2 and a notice for 3.1.0 with minimum 2
-        // gives 3, so CanPlay blocks play until 3.x is installed.
-        state.MinimumMajor = Math.Max(state.MinimumMajor, Math.Max(remote.MinimumMajor, available.Major));
+        // Example: installed 2.0.0 with stored minimum 2 and a notice for 3.1.0 with minimum 3
+        // gives 3, so CanPlay blocks play until 3.x is installed; with minimum 2 play stays allowed.
+        state.MinimumMajor = Math.Max(state.MinimumMajor, remote.MinimumMajor);
         store.Save("installation.json", state);
         return available > installed ? remote : null;
     }
