@@ -136,7 +136,7 @@ internal sealed class TransactionalUpdater
             // copy.
             transaction.Prepared = true; store.Save("transaction.json", transaction);
             foreach (var file in changed) AtomicCopy(Path.Combine(Cache, file.Sha256.ToLowerInvariant()), SafePath(file.Path));
-            foreach (string path in removed) File.Delete(SafePath(path));
+            foreach (string path in removed) if (File.Exists(SafePath(path))) File.Delete(SafePath(path));
             var state = store.Load(); state.Release = target.Release; state.InstalledChannel = channel; state.LaunchFailed = false;
             store.Save("installed-manifest.json", target); store.Save("installation.json", state);
             // Deleting the journal commits; after it Recover does nothing. Any earlier exception
@@ -165,7 +165,7 @@ internal sealed class TransactionalUpdater
         {
             foreach (var (path, existed) in transaction.OriginalFiles)
                 if (existed) AtomicCopy(ManagedPath.Resolve(Backups, path), SafePath(path));
-                else File.Delete(SafePath(path));
+                else if (File.Exists(SafePath(path))) File.Delete(SafePath(path));
             store.Save("installed-manifest.json", transaction.PreviousManifest);
             store.Save("installation.json", transaction.PreviousState);
         }
