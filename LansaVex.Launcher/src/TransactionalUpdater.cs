@@ -77,7 +77,7 @@ internal sealed class TransactionalUpdater
         foreach (var file in target.Files)
         {
             token.ThrowIfCancellationRequested();
-            if (!repair && (!old.TryGetValue(file.Path, out var rollback) || !rollback.Sha256.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase)))
+            if (!repair && (!old.TryGetValue(file.Path, out var installed) || !installed.Sha256.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase)))
                 changed.Add(file);
             if (repair)
             {
