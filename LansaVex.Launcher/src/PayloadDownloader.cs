@@ -6,7 +6,6 @@
  * Failed network or I/O attempts are retried up to three times.
  */
 using System.IO.Compression;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 
 namespace LansaVex.Launcher;

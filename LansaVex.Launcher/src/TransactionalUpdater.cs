@@ -7,8 +7,6 @@
  * originals, the manifest and the state.
  */
 using System.Diagnostics;
-using System.Net.Http;
-using System.Security.Cryptography;
 
 namespace LansaVex.Launcher;
 
