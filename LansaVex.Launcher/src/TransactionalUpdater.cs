@@ -134,7 +134,7 @@ internal sealed class TransactionalUpdater
             // copy.
             transaction.Prepared = true; store.Save("transaction.json", transaction);
             foreach (var file in changed) AtomicCopy(Path.Combine(Cache, file.Sha256.ToLowerInvariant()), SafePath(file.Path));
-            foreach (string path in removed) if (File.Exists(SafePath(path))) File.Delete(SafePath(path));
+            foreach (string path in removed) DeleteIfPresent(SafePath(path));
             var state = store.Load(); state.Release = target.Release; state.InstalledChannel = channel; state.LaunchFailed = false;
             store.Save("installed-manifest.json", target); store.Save("installation.json", state);
             // Deleting the journal commits; after it Recover does nothing. Any earlier exception
@@ -163,12 +163,20 @@ internal sealed class TransactionalUpdater
         {
             foreach (var (path, existed) in transaction.OriginalFiles)
                 if (existed) AtomicCopy(ManagedPath.Resolve(Backups, path), SafePath(path));
-                else if (File.Exists(SafePath(path))) File.Delete(SafePath(path));
+                else DeleteIfPresent(SafePath(path));
             store.Save("installed-manifest.json", transaction.PreviousManifest);
             store.Save("installation.json", transaction.PreviousState);
         }
         File.Delete(store.JournalPath);
         CleanBackups(transaction);
+    }
+
+    /// <summary>
+    /// A file whose folder the player deleted is already gone, so only an existing one is deleted.
+    /// </summary>
+    private static void DeleteIfPresent(string path)
+    {
+        if (File.Exists(path)) File.Delete(path);
     }
 
     private void CleanBackups(UpdateTransaction transaction)
